@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using Xunit;
 
 namespace PvzAutoPrint.Launcher.Tests
@@ -107,10 +109,10 @@ namespace PvzAutoPrint.Launcher.Tests
 
         private static Tuple<string, byte[]> Entry(string name, string content)
         {
-            return Tuple.Create(name, System.Text.Encoding.UTF8.GetBytes(content));
+            return Tuple.Create(name, Encoding.UTF8.GetBytes(content));
         }
 
-        private static void MakeZip(string path, System.Collections.Generic.IEnumerable<Tuple<string, byte[]>> entries)
+        private static void MakeZip(string path, IEnumerable<Tuple<string, byte[]>> entries)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (ZipArchive archive = ZipFile.Open(path, ZipArchiveMode.Create))
