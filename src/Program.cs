@@ -271,6 +271,9 @@ namespace PvzAutoPrint.Launcher
                 MoveFileEx(currentExe, null, MoveFileDelayUntilReboot);
                 if (!string.IsNullOrWhiteSpace(currentDirectory))
                 {
+                    // This copy's own log goes first, so the folder is empty when its turn comes.
+                    MoveFileEx(Path.Combine(currentDirectory, "logs", "launcher.log"), null, MoveFileDelayUntilReboot);
+                    MoveFileEx(Path.Combine(currentDirectory, "logs"), null, MoveFileDelayUntilReboot);
                     MoveFileEx(currentDirectory, null, MoveFileDelayUntilReboot);
                 }
             }
@@ -325,10 +328,13 @@ namespace PvzAutoPrint.Launcher
             }
 
             // The running launcher and the install folder are queued for removal at reboot, since
-            // neither can be deleted while the launcher runs.
+            // neither can be deleted while the launcher runs. The log is written first and queued
+            // before the folder, which is then empty at reboot.
+            LauncherLog.Write("Uninstall completed; launcher removal scheduled.");
+            MoveFileEx(Path.Combine(installDirectory, "logs", "launcher.log"), null, MoveFileDelayUntilReboot);
+            MoveFileEx(Path.Combine(installDirectory, "logs"), null, MoveFileDelayUntilReboot);
             MoveFileEx(currentExe, null, MoveFileDelayUntilReboot);
             MoveFileEx(installDirectory, null, MoveFileDelayUntilReboot);
-            LauncherLog.Write("Uninstall completed; launcher removal scheduled.");
 
             if (!silent)
             {
@@ -512,6 +518,9 @@ namespace PvzAutoPrint.Launcher
             if (!zipPath.StartsWith(trustedRoot, StringComparison.OrdinalIgnoreCase) ||
                 !File.Exists(zipPath))
             {
+                // An archive refused here is refused on every start, so its metadata is dropped
+                // and the next start goes on to the desktop.
+                File.Delete(pendingUpdatePath);
                 throw new InvalidOperationException("Файл ожидающего обновления находится вне защищённой папки updates.");
             }
 
@@ -522,6 +531,7 @@ namespace PvzAutoPrint.Launcher
                 string actualSha256 = ComputeSha256(zipPath);
                 if (!string.Equals(actualSha256, expectedSha256, StringComparison.OrdinalIgnoreCase))
                 {
+                    File.Delete(pendingUpdatePath);
                     throw new InvalidOperationException("SHA-256 ожидающего обновления не совпадает.");
                 }
             }
@@ -539,7 +549,7 @@ namespace PvzAutoPrint.Launcher
                 string payloadRoot = FindPayloadRoot(extractRoot);
                 CopyPayload(payloadRoot, installDirectory);
                 // The metadata and archive are deleted only after every file copied, so a failed
-                // update leaves pending-update.json in place and the next start tries again.
+                // extraction or copy leaves pending-update.json, and the next start tries again.
                 File.Delete(pendingUpdatePath);
                 File.Delete(zipPath);
             }

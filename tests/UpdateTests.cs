@@ -64,13 +64,13 @@ namespace PvzAutoPrint.Launcher.Tests
         }
 
         [Theory]
-        [InlineData("zip in a sibling of updates", "Файл ожидающего обновления находится вне защищённой папки updates.", false)]
-        [InlineData("zip out of updates through ..", "Файл ожидающего обновления находится вне защищённой папки updates.", false)]
-        [InlineData("sha256 differs", "SHA-256 ожидающего обновления не совпадает.", false)]
-        [InlineData("entry outside the extraction folder", "В обновлении обнаружен небезопасный путь.", true)]
-        [InlineData("payload without markers", "Обновление не содержит обязательные файлы PVZ AutoPrint.", true)]
-        [InlineData("version missing", "В описании обновления отсутствует поле version.", false)]
-        public void ApplyRefusesUpdateAndKeepsItPending(string fault, string message, bool logged)
+        [InlineData("zip in a sibling of updates", "Файл ожидающего обновления находится вне защищённой папки updates.", false, false)]
+        [InlineData("zip out of updates through ..", "Файл ожидающего обновления находится вне защищённой папки updates.", false, false)]
+        [InlineData("sha256 differs", "SHA-256 ожидающего обновления не совпадает.", false, false)]
+        [InlineData("entry outside the extraction folder", "В обновлении обнаружен небезопасный путь.", true, true)]
+        [InlineData("payload without markers", "Обновление не содержит обязательные файлы PVZ AutoPrint.", true, true)]
+        [InlineData("version missing", "В описании обновления отсутствует поле version.", false, true)]
+        public void ApplyRefusesFaultyUpdate(string fault, string message, bool logged, bool pending)
         {
             string zip = Path.Combine(Install, "updates", "update.zip");
             string zipPath = zip;
@@ -93,7 +93,7 @@ namespace PvzAutoPrint.Launcher.Tests
             var error = Assert.Throws<InvalidOperationException>(() => NativeUpdater.Apply(Install));
 
             Assert.Equal(message, error.Message);
-            Assert.True(File.Exists(Metadata));
+            Assert.Equal(pending, File.Exists(Metadata));
             Assert.Equal("1.0.0\n", File.ReadAllText(Path.Combine(Install, "VERSION")));
             string updateErrors = ReadOrEmpty(Path.Combine(Install, "logs", "update-error.log"));
             Assert.Equal(logged, updateErrors.Contains("native update failed: " + message));
