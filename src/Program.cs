@@ -209,8 +209,8 @@ namespace PvzAutoPrint.Launcher
         {
             string[] relativeFiles = new[]
             {
-                Path.Combine("PVZLauncher.exe"),
-                Path.Combine("VERSION"),
+                "PVZLauncher.exe",
+                "VERSION",
                 Path.Combine("scripts", "pvz-desktop-wpf.ps1"),
                 Path.Combine("scripts", "agent-windows.ps1")
             };
