@@ -36,8 +36,7 @@ namespace PvzAutoPrint.Launcher
                 string command = args != null && args.Length > 0 ? args[0] : string.Empty;
                 if (string.Equals(command, "/agent", StringComparison.OrdinalIgnoreCase))
                 {
-                    string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                    return LaunchPowerShellAgent(baseDirectory);
+                    return LaunchPowerShellAgent(AppDomain.CurrentDomain.BaseDirectory);
                 }
                 if (string.Equals(command, "/applyUpdate", StringComparison.OrdinalIgnoreCase))
                 {
@@ -235,10 +234,9 @@ namespace PvzAutoPrint.Launcher
                 NativeUpdater.Apply(installDirectory);
                 if (restart)
                 {
-                    string appPath = Path.Combine(installDirectory, "PVZLauncher.exe");
                     Process.Start(new ProcessStartInfo
                     {
-                        FileName = appPath,
+                        FileName = Path.Combine(installDirectory, "PVZLauncher.exe"),
                         WorkingDirectory = installDirectory,
                         UseShellExecute = true
                     });
@@ -839,8 +837,7 @@ namespace PvzAutoPrint.Launcher
             {
                 // The log goes to a logs folder next to the running executable. For the temporary
                 // updater copy, that is under the temp folder, not the install.
-                string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                string logsDirectory = Path.Combine(baseDirectory, "logs");
+                string logsDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs");
                 Directory.CreateDirectory(logsDirectory);
                 string line = DateTimeOffset.Now.ToString("o", CultureInfo.InvariantCulture)
                     + " " + message + Environment.NewLine;
